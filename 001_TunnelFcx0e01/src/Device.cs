@@ -82,7 +82,7 @@ namespace Tunnel.Fcx0e01
 
         /// <summary>
         /// Maps native BUSY to Result.Busy so callers can retry; every other failure becomes
-        /// GeneralError. Sent may be less than the payload length and is only logged.
+        /// Error. Sent may be less than the payload length and is only logged.
         /// </summary>
         public Result Send(Packet packet)
         {
@@ -113,13 +113,13 @@ namespace Tunnel.Fcx0e01
                     Logger.Verbose("Payload: {payload}", string.Join(" ", packet.Payload.Select(b => b.ToString("X2"))));
                 }
 
-                return Result.Ok;
+                return Result.Success;
             }
 
             if (errorCode == fcxErrorCode.BUSY)
                 return Result.Busy;
 
-            return Result.GeneralError;
+            return Result.Error;
         }
 
         /// <summary>
@@ -159,11 +159,11 @@ namespace Tunnel.Fcx0e01
                     Logger.Verbose("Payload: {payload}", string.Join(" ", packet.Payload.Select(b => b.ToString("X2"))));
                 }
 
-                return Result.Ok;
+                return Result.Success;
             }
 
             packet = null;
-            return Result.GeneralError;
+            return Result.Error;
         }
 
         /// <summary>
@@ -211,13 +211,13 @@ namespace Tunnel.Fcx0e01
             switch (type)
             {
                 case fcxType.fcxTypeFlexCardPXIe3:
-                    return DeviceType.CardPXIe;
+                    return DeviceType.FlexCardPXIe3;
                 case fcxType.fcxTypeFlexCardPCIe3:
-                    return DeviceType.CardPCIe;
+                    return DeviceType.FlexCardPCIe3;
                 case fcxType.fcxTypeFL3X_Interface_PXIe:
-                    return DeviceType.CardFL3XPXIe;
+                    return DeviceType.FL3X_Interface_PXIe;
                 case fcxType.fcxTypeFL3X_Interface_PCIe:
-                    return DeviceType.CardFL3XPcle;
+                    return DeviceType.FL3X_Interface_PCIe;
                 default:
                     return DeviceType.Unknown;
             }

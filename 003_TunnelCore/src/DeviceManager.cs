@@ -184,6 +184,7 @@ namespace Tunnel.Core
             // A device absent from the map gets a null IP in the new setting.
             this.deviceIpAddressMap.TryGetValue(deviceIdentifier, out var deviceIp);
 
+            existingSetting.Id = ((ushort)tunnelInfo.Port).GenerateId(tunnelInfo.TunnelType);
             existingSetting.Description = tunnelInfo.Description;
             existingSetting.SourceConnection.TunnelType = tunnelInfo.TunnelType;
             existingSetting.SourceConnection.Ip = deviceIp;
@@ -311,6 +312,7 @@ namespace Tunnel.Core
                 {
                     var newSetting = new Setting
                     {
+                        Id = setting.Id,
                         SourceConnection = new Connection(),
                         TargetConnection = new Connection(),
                         Description = setting.Description,
