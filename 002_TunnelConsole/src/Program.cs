@@ -18,7 +18,8 @@ namespace Tunnel.Console
 
 	class Program
 	{
-		private static readonly ILogger Logger = Log.ForContext<Program>();
+		// Read on each use: the logger is configured only after -l is parsed.
+		private static ILogger Logger => Log.ForContext<Program>();
 
 		private static void Main(string[] args)
 		{

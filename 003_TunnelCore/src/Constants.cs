@@ -96,8 +96,8 @@ namespace Tunnel.Core
 
     public enum Mode
     {
-        Normal,
-        Forwarder,
+        Device,
+        SimpleMemory,
     }
 
     public enum Result
