@@ -2,6 +2,7 @@ namespace Tunnel.Core
 {
     using System;
     using System.Collections.Concurrent;
+    using System.Collections.Generic;
     using System.Threading;
     using System.Threading.Tasks;
     using Serilog;
@@ -42,7 +43,7 @@ namespace Tunnel.Core
         /// </summary>
         public void Unregister(uint sourceId, uint destinationId, ITunnelDataReceiver tunnelDataReceiver)
         {
-            this.receivers.TryRemove(new System.Collections.Generic.KeyValuePair<(uint, uint), ITunnelDataReceiver>((sourceId, destinationId), tunnelDataReceiver));
+            this.receivers.TryRemove(new KeyValuePair<(uint, uint), ITunnelDataReceiver>((sourceId, destinationId), tunnelDataReceiver));
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ namespace Tunnel.Core
     using System.Collections.Concurrent;
     using System.Net;
     using System.Net.Sockets;
+    using System.Threading;
     using System.Threading.Tasks;
     using Serilog;
 
@@ -129,7 +130,7 @@ namespace Tunnel.Core
         {
             private readonly SocketConnection connection;
 
-            private bool closed;
+            private int closed;
 
             public ConnectionReceiver(SocketConnection connection)
             {
@@ -152,14 +153,10 @@ namespace Tunnel.Core
 
             public void Close()
             {
-                lock (this)
+                // Both the tunnel's SocketShutdown and the client's end close it; the first one counts.
+                if (Interlocked.Exchange(ref this.closed, 1) == 1)
                 {
-                    if (this.closed)
-                    {
-                        return;
-                    }
-
-                    this.closed = true;
+                    return;
                 }
 
                 try
