@@ -15,11 +15,6 @@ namespace Tunnel.Core
     {
         private static readonly ILogger Logger = Log.ForContext<ServerManager>();
 
-        /// <summary>
-        /// The card's configuration port, whose payloads pass the StreamingIpExtractor.
-        /// </summary>
-        private const int ConfigurationPort = 1500;
-
         private readonly IDeviceCreator deviceCreator;
 
         private readonly ConcurrentDictionary<ulong, ServerInfo> serverInfos = new ConcurrentDictionary<ulong, ServerInfo>();
@@ -116,7 +111,7 @@ namespace Tunnel.Core
                 switch (target.TunnelType)
                 {
                     case TunnelType.Tcp:
-                        return new TunnelTcpServer(setting.SourceConnection.CreateEndPoint(), serverInfo.Multiplexer, destinationId, target.Port == ConfigurationPort ? serverInfo.StreamingIpExtractor : null);
+                        return new TunnelTcpServer(setting.SourceConnection.CreateEndPoint(), serverInfo.Multiplexer, destinationId, target.Port == SettingManager.ConfigurationPort ? serverInfo.StreamingIpExtractor : null);
                     case TunnelType.Udp:
                         return new TunnelUdpServer(setting.SourceConnection.CreateEndPoint(), serverInfo.Multiplexer, destinationId);
                 }

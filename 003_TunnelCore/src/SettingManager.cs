@@ -11,7 +11,7 @@ namespace Tunnel.Core
         /// <summary>
         /// Port of the card's configuration tunnel, whose payloads the StreamingIpExtractor reads.
         /// </summary>
-        private const int ConfigurationPort = 1500;
+        public const int ConfigurationPort = 1500;
 
         private const int DataPort = 1501;
 
