@@ -20,5 +20,7 @@ namespace Tunnel.Core
         public Version FpgaVersion { get; set; }
 
         public uint FpgaImageType { get; set; }
+
+        public override string ToString() => $"Type: {this.DeviceType} Serial: {this.SerialNumber} Identifier: {this.Identifier}";
     }
 }

@@ -34,7 +34,8 @@ namespace Blazored.Modal
         {
             builder.OpenComponent<CascadingValue<IModalService>>(0);
             builder.AddAttribute(1, "Value", this.ModalService);
-            builder.AddAttribute(2, "ChildContent", this.ChildContent);
+            builder.AddAttribute(2, "IsFixed", true);
+            builder.AddAttribute(3, "ChildContent", this.ChildContent);
             builder.CloseComponent();
 
             var instance = this.current;
@@ -43,22 +44,22 @@ namespace Blazored.Modal
                 return;
             }
 
-            builder.OpenElement(3, "div");
-            builder.AddAttribute(4, "class", "blazored-modal-overlay");
-            builder.OpenElement(5, "div");
-            builder.AddAttribute(6, "class", "blazored-modal");
+            builder.OpenElement(4, "div");
+            builder.AddAttribute(5, "class", "blazored-modal-overlay");
+            builder.OpenElement(6, "div");
+            builder.AddAttribute(7, "class", "blazored-modal");
             if (!instance.Options.UseCustomLayout)
             {
-                builder.OpenElement(7, "h3");
-                builder.AddContent(8, instance.Title);
+                builder.OpenElement(8, "h3");
+                builder.AddContent(9, instance.Title);
                 builder.CloseElement();
             }
 
-            builder.OpenComponent<CascadingValue<BlazoredModalInstance>>(9);
-            builder.AddAttribute(10, "Value", instance);
-            builder.AddAttribute(11, "ChildContent", (RenderFragment)(content =>
+            builder.OpenComponent<CascadingValue<BlazoredModalInstance>>(10);
+            builder.AddAttribute(11, "Value", instance);
+            builder.AddAttribute(12, "ChildContent", (RenderFragment)(content =>
             {
-                content.OpenComponent(12, instance.ComponentType);
+                content.OpenComponent(13, instance.ComponentType);
                 content.CloseComponent();
             }));
             builder.CloseComponent();

@@ -145,8 +145,7 @@ namespace Tunnel.Tests
             context.Services.AddBlazoredModal();
             context.Services.AddSingleton<IDeviceManager>(manager);
 
-            var page = context.Render<CascadingBlazoredModal>(parameters => parameters.AddChildContent<TunnelComponent>(
-                tunnel => tunnel.Add(x => x.Item, manager.RuntimeInfos.First())));
+            var page = context.Render<CascadingBlazoredModal>(parameters => parameters.AddChildContent<Tunnel.WebAdmin.Pages.Index>());
             page.FindAll("button").First(x => x.TextContent == "Add").Click();
             page.Find("#description").Change("Echo");
             page.Find("#type").Change("Udp");
@@ -156,6 +155,11 @@ namespace Tunnel.Tests
             page.WaitForAssertion(() => Assert.Contains("Udp/2800", page.Markup));
             Assert.Empty(page.FindAll(".blazored-modal"));
             Assert.Contains(manager.RuntimeInfos.First().TunnelInfo, x => x.Description == "Echo" && x.Running);
+
+            page.FindAll("button").First(x => x.TextContent == "Add").Click();
+            page.FindAll("button").First(x => x.TextContent == "Cancel").Click();
+            page.WaitForAssertion(() => Assert.Empty(page.FindAll(".blazored-modal")));
+            Assert.Contains("Udp/2800", page.Markup);
         }
     }
 }
