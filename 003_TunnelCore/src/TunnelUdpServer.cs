@@ -60,10 +60,12 @@ namespace Tunnel.Core
                     var datagram = await this.server.ReceiveAsync(cancellationToken);
                     var sourceId = datagram.RemoteEndPoint.GenerateId(TunnelType.Udp);
 
-                    // A sender's first datagram registers where its replies go.
-                    if (this.senders.TryAdd(sourceId, new SenderReceiver(this.server, datagram.RemoteEndPoint)))
+                    // A sender's first datagram registers where its replies go; only this loop adds senders.
+                    if (!this.senders.ContainsKey(sourceId))
                     {
-                        this.multiplexer.Register(this.destinationId, sourceId, this.senders[sourceId]);
+                        var sender = new SenderReceiver(this.server, datagram.RemoteEndPoint);
+                        this.senders[sourceId] = sender;
+                        this.multiplexer.Register(this.destinationId, sourceId, sender);
                     }
 
                     this.multiplexer.Write(sourceId, this.destinationId, datagram.Buffer, TcpFlags.None);
