@@ -47,7 +47,7 @@ namespace Tunnel.Console
 
 			CommandOption<LogEventLevel> loggingOption = app.Option<LogEventLevel>("-l|--logging[:<LEVEL>]", "Activates logging", CommandOptionType.SingleOrNoValue);
 
-			CommandOption<bool> headLessOption = app.Option<bool>("-h|--headless", "Runs the application in a headless mode", CommandOptionType.NoValue);
+			CommandOption<bool> headLessOption = app.Option<bool>("--headless", "Runs the application in a headless mode", CommandOptionType.NoValue);
 
 			CommandOption<bool> resetHpsOption = app.Option<bool>("-r|--resetHps", "Resets the HPS tunnel", CommandOptionType.NoValue);
 

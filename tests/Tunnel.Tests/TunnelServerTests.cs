@@ -102,9 +102,16 @@ namespace Tunnel.Tests
         public void DefaultFileHoldsTheDefaultTunnelsAtTheGivenAddress()
         {
             var path = Path.GetTempFileName();
+            var consoleOut = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
             try
             {
                 Assembly.Load("Tunnel").EntryPoint.Invoke(null, new object[] { new[] { "-d", path } });
+
+                // -h belongs to the help, so the help shows headless by its long name alone.
+                Assert.Contains("  --headless", output.ToString());
+                Assert.DoesNotContain("-h|--headless", output.ToString());
 
                 var settings = JsonConvert.DeserializeObject<List<Setting>>(File.ReadAllText(path));
                 Assert.Equal(new[] { "Configuration", "Data" }, settings.Select(x => x.Description));
@@ -114,6 +121,7 @@ namespace Tunnel.Tests
             }
             finally
             {
+                System.Console.SetOut(consoleOut);
                 File.Delete(path);
             }
         }
