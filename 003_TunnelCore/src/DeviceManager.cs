@@ -229,8 +229,10 @@ namespace Tunnel.Core
                 settings.Remove(existingSetting);
             }
 
-            // The result of Save is ignored here, unlike in Add.
-            this.settingsStorage.Save(deviceIdentifier, settings);
+            if (!this.settingsStorage.Save(deviceIdentifier, settings))
+            {
+                return false;
+            }
 
             this.Stop(deviceIdentifier);
             return this.Start(deviceIdentifier);

@@ -49,9 +49,15 @@ namespace Tunnel.Core
             Logger.Debug("SocketConnection closed. {Id}", this.Id);
 
             // Shutdown comes before Close so both directions are ended on the peer before the
-            // handle is released.
-            this.socket.Shutdown(SocketShutdown.Both);
-            this.socket.Close();
+            // handle is released; the handle is released even where Shutdown fails.
+            try
+            {
+                this.socket.Shutdown(SocketShutdown.Both);
+            }
+            finally
+            {
+                this.socket.Close();
+            }
         }
 
         /// <summary>

@@ -45,12 +45,13 @@ namespace Tunnel.Core
                     acceptedSocket.ReceiveBufferSize = 256 * 1024;
 
                     // Shared by the two relay tasks of this client so that either side ending
-                    // stops the other.
-                    var threadCancellationTokenSource = new System.Threading.CancellationTokenSource();
+                    // stops the other; disposing the server stops both.
+                    var threadCancellationTokenSource = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
                     var connection = new SocketConnection(acceptedSocket, tunnelType);
+                    var remoteEndPoint = acceptedSocket.RemoteEndPoint;
 
-                    Logger.Debug("{remoteEndpoint} with {Id} connected", acceptedSocket.RemoteEndPoint, connection.Id);
+                    Logger.Debug("{remoteEndpoint} with {Id} connected", remoteEndPoint, connection.Id);
 
                     // Client to tunnel: reads the socket and forwards each chunk to the dispatcher
                     // until the socket reports 0 bytes.
@@ -91,7 +92,7 @@ namespace Tunnel.Core
                             threadCancellationTokenSource.Cancel();
                         }
 
-                        Logger.Debug("{remoteEndpoint} closed", acceptedSocket.RemoteEndPoint);
+                        Logger.Debug("{remoteEndpoint} closed", remoteEndPoint);
                         Logger.Debug("Shutting down read thread. {Id}", connection.Id);
 
                         threadCancellationTokenSource.Cancel();
@@ -167,6 +168,7 @@ namespace Tunnel.Core
 
         public void Dispose()
         {
+            this.cancellationTokenSource.Cancel();
             this.cancellationTokenSource.Dispose();
             this.listenSocket?.Dispose();
         }

@@ -26,7 +26,7 @@ namespace Tunnel.Core
 
         /// <summary>
         /// One entry per received datagram, consumed by the reply loop; with no reply ready for a
-        /// request, that request is dropped.
+        /// request, that request is queued again.
         /// </summary>
         private readonly BlockingCollection<RequestInfo> requests = new BlockingCollection<RequestInfo>();
 
@@ -58,7 +58,7 @@ namespace Tunnel.Core
                         // queued.
                         if (this.requests.TryTake(out RequestInfo info, 10, cancellationToken))
                         {
-                            // Only one read per request, so a datagram that gets several replies
+                            // One reply per request, so a datagram that gets several replies
                             // delivers just the first available one.
                             var (buffer, _) = await this.dispatcher.ReadAsync(destinationId, info.SourceId);
 
@@ -75,6 +75,11 @@ namespace Tunnel.Core
                                         info.RemoteEndPoint,
                                         string.Join(" ", buffer.Take(numberOfBytesTransmitted).Select(b => b.ToString("X2"))));
                                 }
+                            }
+                            else
+                            {
+                                this.requests.Add(info);
+                                await Task.Delay(10);
                             }
                         }
 
@@ -119,10 +124,11 @@ namespace Tunnel.Core
             }
             catch (SocketException e)
             {
-                Logger.Fatal(string.Format(CultureInfo.InvariantCulture, "Received SocketException during finishing the asynchronous receiving. SocketErrorCode: {0} NativeErrorCode: {1} ErrorCode: {2}", e.SocketErrorCode, e.NativeErrorCode, e.ErrorCode), e);
+                Logger.Fatal(e, string.Format(CultureInfo.InvariantCulture, "Received SocketException during finishing the asynchronous receiving. SocketErrorCode: {0} NativeErrorCode: {1} ErrorCode: {2}", e.SocketErrorCode, e.NativeErrorCode, e.ErrorCode));
 
                 // ConnectionReset can come from an earlier send to an unreachable peer; receiving
-                // is re-armed so the server keeps serving other clients.
+                // is re-armed so the server keeps serving other clients; any other error ends
+                // receiving.
                 if (e.SocketErrorCode == SocketError.ConnectionReset)
                 {
                     var isDone = false;
@@ -142,18 +148,14 @@ namespace Tunnel.Core
                         {
                             i++;
 
-                            Logger.Fatal(string.Format(CultureInfo.InvariantCulture, "#{3} Received SocketException during finishing the asynchronous receiving. SocketErrorCode: {0} NativeErrorCode: {1} ErrorCode: {2}", ex.SocketErrorCode, ex.NativeErrorCode, ex.ErrorCode, i), e);
+                            Logger.Fatal(ex, string.Format(CultureInfo.InvariantCulture, "#{3} Received SocketException during finishing the asynchronous receiving. SocketErrorCode: {0} NativeErrorCode: {1} ErrorCode: {2}", ex.SocketErrorCode, ex.NativeErrorCode, ex.ErrorCode, i));
                         }
                     }
-                }
-                else
-                {
-                    throw;
                 }
             }
             catch (ObjectDisposedException e)
             {
-                Logger.Fatal("Received exception during finishing the asynchronous receiving.", e);
+                Logger.Fatal(e, "Received exception during finishing the asynchronous receiving.");
             }
         }
 
