@@ -125,7 +125,6 @@ namespace Tunnel.Console
 								  }
 
 								  var cancellationTokenSource = new CancellationTokenSource();
-								  CancellationToken cancellationToken = cancellationTokenSource.Token;
 
 								  Mode mode = Mode.Device;
 								  if (modeOption.HasValue())
@@ -181,7 +180,7 @@ namespace Tunnel.Console
 								  // that handles unknown tunnel data.
 								  extractor.StreamingIpExtracted += (sender, eventArgs) => unknown.SetStreamingIpAddress(eventArgs.Endpoint);
 								  extractor.ReplayStatisticsStreamIpExtracted += (sender, eventArgs) => unknown.SetReplayStatisticsStreamIp(eventArgs.Endpoint);
-								  TunnelMultiplexer dispatcher = new(device, unknown);
+								  TunnelMultiplexer multiplexer = new(device, unknown);
 
 								  foreach (Setting setting in settings)
 								  {
@@ -215,12 +214,12 @@ namespace Tunnel.Console
 															   uint id = ((ushort)target.Port).GenerateId(target.TunnelType);
 															   // Only the TCP route targeting port 1500 gets the
 															   // extractor; all other TCP servers get null.
-															   var server = new TunnelTcpServer(source.CreateEndPoint(), dispatcher, id,
-																								target.Port == 1500 ? extractor : null);
+															   new TunnelTcpServer(source.CreateEndPoint(), multiplexer, id,
+																								target.Port == SettingManager.ConfigurationPort ? extractor : null);
 														   }
 														   else if (target.TunnelType == TunnelType.Udp)
 														   {
-															   var server = new TunnelUdpServer(source.CreateEndPoint(), dispatcher, ((ushort)target.Port).GenerateId(target.TunnelType));
+															   new TunnelUdpServer(source.CreateEndPoint(), multiplexer, ((ushort)target.Port).GenerateId(target.TunnelType));
 														   }
 													   }
 												   });
@@ -262,10 +261,10 @@ namespace Tunnel.Console
 								  }
 
 								  // Cancellation comes first, and the device is disposed after the
-								  // dispatcher that uses it.
+								  // multiplexer that uses it.
 								  cancellationTokenSource.Cancel();
-								  dispatcher?.Dispose();
-								  ((IDisposable)device)?.Dispose();
+								  multiplexer?.Dispose();
+								  device?.Dispose();
 							  }
 							  else
 							  {
