@@ -63,7 +63,7 @@ namespace Tunnel.Core
                             {
                                 // A fresh buffer per read, because the resized array is handed to
                                 // the dispatcher and must not be overwritten by the next receive.
-                                var buffer = new byte[64 * 1024];
+                                var buffer = new byte[Constants.MaximumBufferSize];
 
                                 var numberOfBytesRead = await connection.Read(buffer);
 

@@ -128,14 +128,14 @@ namespace Tunnel.Fcx0e01
         /// </summary>
         public Result Read(out Packet packet)
         {
-            var payload = new byte[65536];
+            var payload = new byte[Constants.MaximumBufferSize];
 
             var bytesReceived = 0u;
             var sourceId = 0u;
             var destinationId = 0u;
             var flags = 0u;
 
-            var errorCode = NativeMethods.fcxTunnelRead(handle, payload, 65536, ref bytesReceived, ref sourceId, ref destinationId, ref flags);
+            var errorCode = NativeMethods.fcxTunnelRead(handle, payload, Constants.MaximumBufferSize, ref bytesReceived, ref sourceId, ref destinationId, ref flags);
 
             if (errorCode == fcxErrorCode.NONE)
             {
