@@ -10,6 +10,6 @@ namespace Tunnel.Core
         /// <summary>
         /// A null payload means no data yet; the flag marks the final payload for a connection.
         /// </summary>
-        Task<(byte[], bool isSocketclosed)> ReadAsync(uint sourceId, uint destinationId, bool onlyExisting = false);
+        Task<(byte[], bool isSocketClosed)> ReadAsync(uint sourceId, uint destinationId, bool onlyExisting = false);
     }
 }

@@ -82,8 +82,6 @@ namespace Tunnel.Core
                                 await Task.Delay(10);
                             }
                         }
-
-                        info = null;
                     }
                     catch (Exception e)
                     {
@@ -103,7 +101,7 @@ namespace Tunnel.Core
         {
             try
             {
-                var endpoint = (IPEndPoint)null;
+                IPEndPoint endpoint = null;
 
                 var buffer = this.server.EndReceive(ar, ref endpoint);
 
