@@ -1,5 +1,8 @@
 namespace Tunnel.Core
 {
+    using System;
+    using System.Collections.Generic;
+
     public static class Constants
     {
         /// <summary>
@@ -24,7 +27,7 @@ namespace Tunnel.Core
         FL3X_Interface_PCIe = 4,
     }
 
-    public interface IDevice : System.IDisposable
+    public interface IDevice : IDisposable
     {
         /// <summary>
         /// Send and Read report Busy separately from Error, so callers can tell a retryable state
@@ -47,8 +50,8 @@ namespace Tunnel.Core
 
     public interface IDeviceManager
     {
-        System.Collections.Generic.IEnumerable<DeviceInfo> Devices { get; }
-        System.Collections.Generic.IEnumerable<RuntimeInfo> RuntimeInfos { get; }
+        IEnumerable<DeviceInfo> Devices { get; }
+        IEnumerable<RuntimeInfo> RuntimeInfos { get; }
 
         bool Start(ulong deviceIdentifier);
         bool Stop(ulong deviceIdentifier);
@@ -63,25 +66,25 @@ namespace Tunnel.Core
 
     public interface IServerManager
     {
-        bool Start(ulong deviceIdentifier, System.Collections.Generic.IEnumerable<Configuration.Setting> settings);
+        bool Start(ulong deviceIdentifier, IEnumerable<Configuration.Setting> settings);
         void Stop(ulong deviceIdentifier);
 
-        System.Collections.Generic.IEnumerable<TunnelInfo> GetTunnelInfo(ulong deviceIdentifier);
+        IEnumerable<TunnelInfo> GetTunnelInfo(ulong deviceIdentifier);
 
         void ResetEmbedded(ulong deviceIdentifier);
     }
 
     public interface ISettingsValidator
     {
-        bool IsValid(System.Collections.Generic.IEnumerable<Configuration.Setting> settings);
+        bool IsValid(IEnumerable<Configuration.Setting> settings);
     }
 
-    public interface ITunnelDataReceiver : System.IDisposable
+    public interface ITunnelDataReceiver : IDisposable
     {
         void ProcessTunnelRead(Packet packet);
     }
 
-    public interface ITunnelMultiplexer : System.IDisposable
+    public interface ITunnelMultiplexer : IDisposable
     {
         void Register(uint sourceId, uint destinationId, ITunnelDataReceiver tunnelDataReceiver);
         void Unregister(uint sourceId, uint destinationId, ITunnelDataReceiver tunnelDataReceiver);

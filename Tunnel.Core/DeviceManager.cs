@@ -2,6 +2,7 @@ namespace Tunnel.Core
 {
     using Serilog;
     using System;
+    using System.Collections.Generic;
     using System.Linq;
     using Tunnel.Core.Configuration;
 
@@ -17,16 +18,16 @@ namespace Tunnel.Core
 
         private readonly IServerManager serverManager;
 
-        private readonly System.Collections.Generic.Dictionary<ulong, string> deviceIpAddressMap = new System.Collections.Generic.Dictionary<ulong, string>();
+        private readonly Dictionary<ulong, string> deviceIpAddressMap = new Dictionary<ulong, string>();
 
         /// <summary>
         /// The pool of candidate loopback addresses; an address is handed out at most once per
         /// constructor run.
         /// </summary>
-        private readonly System.Collections.Generic.List<string> localhostIps = Extensions.GetLocalHostIpAddress(0, 0, 1, 254, 1, 1).ToList();
+        private readonly List<string> localhostIps = Extensions.GetLocalHostIpAddress(0, 0, 1, 254, 1, 1).ToList();
 
         public DeviceManager(
-            System.Collections.Generic.IEnumerable<DeviceInfo> deviceInfos,
+            IEnumerable<DeviceInfo> deviceInfos,
             ISettingsStorage settingsStorage,
             IServerManager serverManager)
         {
@@ -68,7 +69,7 @@ namespace Tunnel.Core
             // Addresses already stored for some device are removed from the pool, so new
             // assignments never reuse one.
             var unused = this.localhostIps.Except(foundIps).ToList();
-            var deviceIpsInThisRun = new System.Collections.Generic.List<string>();
+            var deviceIpsInThisRun = new List<string>();
 
             // Second pass: gives addresses to devices that have none, and to devices whose stored
             // address a device earlier in the enumeration already claimed.
@@ -100,16 +101,16 @@ namespace Tunnel.Core
             }
         }
 
-        public System.Collections.Generic.IEnumerable<DeviceInfo> Devices { get; }
+        public IEnumerable<DeviceInfo> Devices { get; }
 
         /// <summary>
         /// Built fresh on every read; a device with no mapped address reports a null IpAddress.
         /// </summary>
-        public System.Collections.Generic.IEnumerable<RuntimeInfo> RuntimeInfos
+        public IEnumerable<RuntimeInfo> RuntimeInfos
         {
             get
             {
-                var infos = new System.Collections.Generic.List<RuntimeInfo>();
+                var infos = new List<RuntimeInfo>();
 
                 foreach (var deviceInfo in this.Devices)
                 {
@@ -173,7 +174,7 @@ namespace Tunnel.Core
                 return false;
             }
 
-            existingSetting = new Tunnel.Core.Configuration.Setting
+            existingSetting = new Setting
             {
                 SourceConnection = new Connection(),
                 TargetConnection = new Connection()
@@ -287,7 +288,7 @@ namespace Tunnel.Core
             return this.Start(deviceIdentifier);
         }
 
-        private bool Start(ulong deviceIdentifier, System.Collections.Generic.IEnumerable<Setting> settings)
+        private bool Start(ulong deviceIdentifier, IEnumerable<Setting> settings)
         {
             Logger.Debug("Starting device with id {deviceIdentifier}", deviceIdentifier);
             return this.serverManager.Start(deviceIdentifier, settings);
@@ -297,11 +298,11 @@ namespace Tunnel.Core
         /// Appends every default tunnel whose source type and port are not yet present, keeping the
         /// device's current IP on each added one.
         /// </summary>
-        private System.Collections.Generic.IEnumerable<Setting> MigrateSettings(
+        private IEnumerable<Setting> MigrateSettings(
             ulong deviceIdentifier,
-            System.Collections.Generic.IEnumerable<Setting> settings)
+            IEnumerable<Setting> settings)
         {
-            var finalSettings = new System.Collections.Generic.List<Setting>(settings);
+            var finalSettings = new List<Setting>(settings);
 
             var toUpdateSettings = this.settingsStorage.Default.Except(finalSettings, new SpecialSettingsComparer()).ToList();
 
@@ -342,7 +343,7 @@ namespace Tunnel.Core
         /// Equal when the source connections share port and tunnel type, regardless of IPs or
         /// descriptions.
         /// </summary>
-        private class SpecialSettingsComparer : System.Collections.Generic.IEqualityComparer<Setting>
+        private class SpecialSettingsComparer : IEqualityComparer<Setting>
         {
             public bool Equals(Setting x, Setting y)
             {

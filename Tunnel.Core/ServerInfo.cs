@@ -4,6 +4,7 @@ namespace Tunnel.Core
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
+    using Tunnel.Core.Configuration;
 
     /// <summary>
     /// Holds the per-device runtime objects, including the multiplexer, the servers per setting and
@@ -26,7 +27,7 @@ namespace Tunnel.Core
             this.StreamingIpExtractor.ReplayStatisticsStreamIpExtracted += this.StreamingIpExtractor_ReplayStatisticsIpExtracted;
 
             this.Multiplexer = new TunnelMultiplexer(device, this.UnknownTunnelDataReceiver);
-            this.Servers = new Dictionary<Tunnel.Core.Configuration.Setting, IDisposable>();
+            this.Servers = new Dictionary<Setting, IDisposable>();
         }
 
         public CancellationTokenSource CancellationTokenSource { get; }
@@ -35,7 +36,7 @@ namespace Tunnel.Core
 
         public ITunnelMultiplexer Multiplexer { get; }
 
-        public Dictionary<Tunnel.Core.Configuration.Setting, IDisposable> Servers { get; }
+        public Dictionary<Setting, IDisposable> Servers { get; }
 
         public StreamingIpExtractor StreamingIpExtractor { get; }
 

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
 
@@ -14,7 +15,7 @@ namespace Tunnel.Core
         private readonly Task listenTask;
         private readonly bool isDebug = Log.IsEnabled(Serilog.Events.LogEventLevel.Debug);
 
-        private readonly System.Threading.CancellationTokenSource cancellationTokenSource = new System.Threading.CancellationTokenSource();
+        private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
         /// <summary>
         /// Relays every accepted client through the dispatcher to one destinationId, each client
@@ -46,7 +47,7 @@ namespace Tunnel.Core
 
                     // Shared by the two relay tasks of this client so that either side ending
                     // stops the other; disposing the server stops both.
-                    var threadCancellationTokenSource = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                    var threadCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
                     var connection = new SocketConnection(acceptedSocket, tunnelType);
                     var remoteEndPoint = acceptedSocket.RemoteEndPoint;
